@@ -122,6 +122,7 @@ public class WavSplitTests : IDisposable
             Chunk("junk", trailing);
             o.Write(new byte[trailing]);
         }
+        // The RIFF header goes before the body, so Chunk now writes to the file through o.
         var file = new MemoryStream();
         o = new BinaryWriter(file);
         Chunk("RIFF", body.Length);
