@@ -184,12 +184,21 @@ class WavSplit
                  {
                      throw new Exception("Invalid file format");
                  }
+                 // W64 chunks start on 8-byte boundaries, so the padding is skipped with the fmt.
+                 _loc_ = (_loc_ + 7) & ~7;
                  af = r.ReadInt16();
                  chan = r.ReadUInt16();
                  freq = r.ReadInt32();
                  _bl_ = r.ReadInt32();
                  align = r.ReadInt16();
                  bits = r.ReadInt16();
+                 // WAVE_FORMAT_EXTENSIBLE, read as in the RIFF branch below.
+                 if (af == (short)-2)
+                 {
+                     r.ReadInt32(); r.ReadInt32();
+                     af = r.ReadInt16();
+                     _loc_ = _loc_ - 10;
+                 }
                  if (af != 0x0001 && af != 0x0003)
                  {
                   throw new Exception("Allowed only AudioFormat 1 or 3");
@@ -207,8 +216,8 @@ class WavSplit
                   _loc_--;
                  }
                  // Reads the next chunk's first GUID word and its size minus 24. Chunks other than
-                 // data are skipped only while that size is under 1000. A larger unknown chunk
-                 // ends the loop and fails the data check below.
+                 // data are skipped, with their padding to 8 bytes, only while that size is under
+                 // 1000. A larger unknown chunk ends the loop and fails the data check below.
                  _loc_ = r.ReadInt32();
                  r.ReadInt32(); r.ReadInt32(); r.ReadInt32();
                  // Only the low 32 bits of the data size are kept. When the high half is nonzero,
@@ -217,7 +226,7 @@ class WavSplit
                  r.ReadInt32();
                  while (_loc_ != 0x61746164 && size < 1000)
                  {
-                  _loc_ = (int)size;
+                  _loc_ = (int)((size + 7) & ~7u);
                   while (_loc_ > 0)
                   {
                    r.ReadByte();
@@ -285,12 +294,12 @@ class WavSplit
                     }
                     _loc_ = r.ReadInt32();
                     // In a RIFF file a chunk size excludes its 8-byte header, so, unlike the W64
-                    // branch, nothing is subtracted. The 1000-byte limit on skipped chunks applies
-                    // here too.
+                    // branch, nothing is subtracted. An odd-sized chunk is followed by a pad byte.
+                    // The 1000-byte limit on skipped chunks applies here too.
                     size = r.ReadUInt32();
                     while (size < 1000 && _loc_ != 0x61746164) // "data"
                     {
-                     _loc_ = (int)size;
+                     _loc_ = (int)(size + (size & 1));
                      while (_loc_ > 0)
                      {
                       r.ReadByte();
@@ -319,9 +328,9 @@ class WavSplit
                    _bl_ = freq * _bytes; // bl32;
                    // Data bytes per output file. For example, 6 channels with a data size of
                    // 1,152,000 gives 192,000 per mono file, or 384,000 per stereo file. The
-                   // multiplication happens before the division, so it is done in uint and can
-                   // wrap for data sizes near 4 GB.
-                   size = mask * size / chan;
+                   // multiplication happens before the division, so it is done in ulong to keep
+                   // data sizes over 2 GB from wrapping.
+                   size = (uint)((ulong)mask * size / chan);
                    // The RIFF size is the data size plus the 36 header bytes that follow the size
                    // field (44 - 8).
                    _data32 = size + 36;
@@ -361,10 +370,10 @@ class WavSplit
                         case 2:
                          // Output names follow input channel order. The first file, _FL, comes
                          // from the name built before parsing, and the rest are built here.
-                         // Existing files are opened without being truncated.
-                         w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                         // Existing files are truncated.
+                         w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                          fo = prefix.Substring(0, prefix.Length - 4) + "_FR.wav"; // WAVE_SPEAKER_FRONT_RIGHT
-                         w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                         w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                          // The header is written first with the data size taken from the input. It
                          // is rewritten below if the count of bytes actually copied differs.
                          w.Write(hd32af_44bd16);
@@ -444,11 +453,11 @@ class WavSplit
                         // channel. Every case below differs only in the number of outputs and
                         // their suffixes.
                         case 3:
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FR.wav"; // WAVE_SPEAKER_FRONT_RIGHT
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FC.wav"; // WAVE_SPEAKER_FRONT_CENTER
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
@@ -509,13 +518,13 @@ class WavSplit
                             w3.Close();
                             break;
                         case 4:
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FR.wav"; // WAVE_SPEAKER_FRONT_RIGHT
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BL.wav"; // WAVE_SPEAKER_BACK_LEFT
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
-                            w4 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
@@ -582,15 +591,15 @@ class WavSplit
                             w4.Close();
                             break;
                         case 5:
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FR.wav"; // WAVE_SPEAKER_FRONT_RIGHT
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FC.wav"; // WAVE_SPEAKER_FRONT_CENTER
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BL.wav"; // WAVE_SPEAKER_BACK_LEFT
-                            w4 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
-                            w5 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w5 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
                             w5.Write(hd32af_44bd16);
@@ -663,17 +672,17 @@ class WavSplit
                             w5.Close();
                             break;
                         case 6:
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FR.wav"; // WAVE_SPEAKER_FRONT_RIGHT
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FC.wav"; // WAVE_SPEAKER_FRONT_CENTER
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_LF.wav"; // WAVE_SPEAKER_LOW_FREQUENCY
-                            w4 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BL.wav"; // WAVE_SPEAKER_BACK_LEFT
-                            w5 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w5 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
-                            w6 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w6 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
                             w5.Write(hd32af_44bd16); w6.Write(hd32af_44bd16);
@@ -752,19 +761,19 @@ class WavSplit
                             w6.Close();
                             break;
                         case 7:
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FR.wav"; // WAVE_SPEAKER_FRONT_RIGHT
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FC.wav"; // WAVE_SPEAKER_FRONT_CENTER
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_LF.wav"; // WAVE_SPEAKER_LOW_FREQUENCY
-                            w4 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BL.wav"; // WAVE_SPEAKER_BACK_LEFT
-                            w5 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w5 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
-                            w6 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w6 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BC.wav"; // WAVE_SPEAKER_BACK_CENTER
-                            w7 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w7 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
                             w5.Write(hd32af_44bd16); w6.Write(hd32af_44bd16); w7.Write(hd32af_44bd16);
@@ -848,21 +857,21 @@ class WavSplit
                             w7.Close();
                             break;
                         case 8:
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FR.wav"; // WAVE_SPEAKER_FRONT_RIGHT
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FC.wav"; // WAVE_SPEAKER_FRONT_CENTER
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_LF.wav"; // WAVE_SPEAKER_LOW_FREQUENCY
-                            w4 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BL.wav"; // WAVE_SPEAKER_BACK_LEFT
-                            w5 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w5 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
-                            w6 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w6 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_SL.wav"; // WAVE_SPEAKER_SIDE_LEFT
-                            w7 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w7 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_SR.wav"; // WAVE_SPEAKER_SIDE_RIGHT
-                            w8 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w8 = new BinaryWriter(new FileStream(fo, FileMode.Create));
 
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
@@ -965,9 +974,9 @@ class WavSplit
                        {
                         case 4:
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FLFR.wav";
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BLBR.wav";
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
@@ -1026,11 +1035,11 @@ class WavSplit
                         break;
                         case 6:
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FLFR.wav";
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_CLFE.wav";
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BLBR.wav";
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16);
                             w3.Write(hd32af_44bd16);
@@ -1094,13 +1103,13 @@ class WavSplit
                         break;
                         case 8:
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FLFR.wav";
-                            w = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_CLFE.wav";
-                            w2 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BLBR.wav";
-                            w3 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_SLSR.wav";
-                            w4 = new BinaryWriter(new FileStream(fo, FileMode.OpenOrCreate));
+                            w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             w.Write(hd32af_44bd16);
                             w2.Write(hd32af_44bd16);
                             w3.Write(hd32af_44bd16);

@@ -73,11 +73,11 @@ public class WavSplitTests : IDisposable
 
     /// <summary>
     /// A RIFF or W64 file holding data, optionally WAVE_FORMAT_EXTENSIBLE, with a LIST chunk of
-    /// listSize bytes before the data, a chunk of trailing bytes after it, and a data size that
-    /// claims missing bytes more than there are.
+    /// listSize bytes (padded to 2 bytes in RIFF, 8 in W64) before the data, a chunk of trailing
+    /// bytes after it, and a data size that claims missing bytes more than there are.
     /// </summary>
     static byte[] Wav(int channels, int bits, short format, byte[] data, bool w64 = false,
-        bool extensible = false, int listSize = 0, int trailing = 0, int missing = 0)
+        bool extensible = false, int listSize = 0, int trailing = 0, long missing = 0)
     {
         var body = new MemoryStream();
         var o = new BinaryWriter(body);
@@ -113,7 +113,7 @@ public class WavSplitTests : IDisposable
         if (listSize > 0)
         {
             Chunk("LIST", listSize);
-            o.Write(new byte[listSize]);
+            o.Write(new byte[listSize + (w64 ? -listSize & 7 : listSize & 1)]);
         }
         Chunk("data", data.Length + missing);
         o.Write(data);
@@ -198,11 +198,13 @@ public class WavSplitTests : IDisposable
         AssertOutputs("in", suffixes, channels, 1, bits, format, data);
     }
 
-    [Fact]
-    public void W64InputSplitsLikeItsRiffTwin()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void W64InputSplitsLikeItsRiffTwin(bool extensible)
     {
         byte[] data = Data(6, 16);
-        Write("in.w64", Wav(6, 16, 1, data, w64: true));
+        Write("in.w64", Wav(6, 16, 1, data, w64: true, extensible: extensible));
         Assert.Equal(0, Run(null, "in.w64").code);
         AssertOutputs("in", "FL FR FC LF BL BR", 6, 1, 16, 1, data);
     }
@@ -266,13 +268,15 @@ public class WavSplitTests : IDisposable
         }
     }
 
-    [Fact]
-    public void ShortDataRewritesTheHeadersToTheBytesCopied()
+    [Theory]
+    [InlineData(4000L, 1, "FL FR BL BR")]
+    [InlineData(2_147_480_000L, 2, "FLFR BLBR")]
+    public void ShortDataRewritesTheHeadersToTheBytesCopied(long missing, int group, string suffixes)
     {
         byte[] data = Data(4, 16);
-        Write("in.wav", Wav(4, 16, 1, data, missing: 4000));
-        Assert.Equal(0, Run(null, "in.wav").code);
-        AssertOutputs("in", "FL FR BL BR", 4, 1, 16, 1, data);
+        Write("in.wav", Wav(4, 16, 1, data, missing: missing));
+        Assert.Equal(0, (group == 2 ? Run(null, "in.wav", "-st") : Run(null, "in.wav")).code);
+        AssertOutputs("in", suffixes, 4, group, 16, 1, data);
     }
 
     [Theory]
