@@ -15,7 +15,7 @@ class WavSplit
         // bytes 4-7 (RIFF size), 20 (format tag), 22 (channel count), 24-27 (sample rate), 28-31
         // (byte rate), 32 (block align), 34 (bits) and 40-43 (data size). The values are stored
         // little-endian, one byte at a time.
-        byte[] hd32af_44bd16 = new byte[] {(byte)'R',(byte)'I',(byte)'F',(byte)'F',36,0,0,0,(byte)'W',(byte)'A',(byte)'V',(byte)'E',(byte)'f',(byte)'m',(byte)'t',0x20,16,0,0,0,1,0,1,0,0x80,0xBB,0,0,0x00,0x77,1,0,2,0,16,0,(byte)'d',(byte)'a',(byte)'t',(byte)'a',0,0,0,0};
+        byte[] header = new byte[] {(byte)'R',(byte)'I',(byte)'F',(byte)'F',36,0,0,0,(byte)'W',(byte)'A',(byte)'V',(byte)'E',(byte)'f',(byte)'m',(byte)'t',0x20,16,0,0,0,1,0,1,0,0x80,0xBB,0,0,0x00,0x77,1,0,2,0,16,0,(byte)'d',(byte)'a',(byte)'t',(byte)'a',0,0,0,0};
 
         int _loc_ = 0;
         int _i_ = 0;
@@ -336,30 +336,30 @@ class WavSplit
                    _data32 = size + 36;
                    for (_i_ = 4; _i_ < 8; _i_++)
                    {
-                    hd32af_44bd16[_i_] = (byte)(_data32 % 256);
+                    header[_i_] = (byte)(_data32 % 256);
                     _data32 >>= 8;
                    }
                    // The input's format tag (1 for integer, 3 for float) is copied unchanged, so
                    // float input produces float output files.
-                   hd32af_44bd16[20] = (byte)af;
-                   hd32af_44bd16[22] = (byte)mask;
+                   header[20] = (byte)af;
+                   header[22] = (byte)mask;
                    // This loop shifts freq down to zero. freq is not read again after this point.
                    for (_i_ = 24; _i_ < 28; _i_++)
                    {
-                    hd32af_44bd16[_i_] = (byte)(freq % 256);
+                    header[_i_] = (byte)(freq % 256);
                     freq >>= 8;
                    }
                    for (_i_ = 28; _i_ < 32; _i_++)
                    {
-                    hd32af_44bd16[_i_] = (byte)(_bl_ % 256);
+                    header[_i_] = (byte)(_bl_ % 256);
                     _bl_ >>= 8;
                    }
-                   hd32af_44bd16[32] = (byte)_bytes;
-                   hd32af_44bd16[34] = (byte)bits;
+                   header[32] = (byte)_bytes;
+                   header[34] = (byte)bits;
                    _data32 = size;
                    for (_i_ = 40; _i_ < 44; _i_++)
                    {
-                    hd32af_44bd16[_i_] = (byte)(_data32 % 256);
+                    header[_i_] = (byte)(_data32 % 256);
                     _data32 >>= 8;
                    }
                    switch (mask)
@@ -376,8 +376,8 @@ class WavSplit
                          w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                          // The header is written first with the data size taken from the input. It
                          // is rewritten below if the count of bytes actually copied differs.
-                         w.Write(hd32af_44bd16);
-                         w2.Write(hd32af_44bd16);
+                         w.Write(header);
+                         w2.Write(header);
                          // _data32 now counts the data bytes written to each output file.
                          for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                          {
@@ -432,19 +432,19 @@ class WavSplit
                              size = _data32;
                              for (channel = 40; channel < 44; channel++)
                              {
-                              hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                              header[channel] = (byte)(_data32 % 256);
                               _data32 >>= 8;
                              }
                              _data32 = size + 36;
                              for (channel = 4; channel < 8; channel++)
                              {
-                              hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                              header[channel] = (byte)(_data32 % 256);
                               _data32 >>= 8;
                              }
                              w.Seek(0, SeekOrigin.Begin);
-                             w.Write(hd32af_44bd16);
+                             w.Write(header);
                              w2.Seek(0, SeekOrigin.Begin);
-                             w2.Write(hd32af_44bd16);
+                             w2.Write(header);
                          }
                          w.Close();
                          w2.Close();
@@ -458,8 +458,8 @@ class WavSplit
                             w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_FC.wav"; // WAVE_SPEAKER_FRONT_CENTER
                             w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header); w3.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -497,21 +497,21 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -525,8 +525,8 @@ class WavSplit
                             w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
                             w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header); w3.Write(header); w4.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -567,23 +567,23 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                                 w4.Seek(0, SeekOrigin.Begin);
-                                w4.Write(hd32af_44bd16);
+                                w4.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -600,9 +600,9 @@ class WavSplit
                             w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
                             w5 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
-                            w5.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header); w3.Write(header); w4.Write(header);
+                            w5.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -645,25 +645,25 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                                 w4.Seek(0, SeekOrigin.Begin);
-                                w4.Write(hd32af_44bd16);
+                                w4.Write(header);
                                 w5.Seek(0, SeekOrigin.Begin);
-                                w5.Write(hd32af_44bd16);
+                                w5.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -683,9 +683,9 @@ class WavSplit
                             w5 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BR.wav"; // WAVE_SPEAKER_BACK_RIGHT
                             w6 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
-                            w5.Write(hd32af_44bd16); w6.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header); w3.Write(header); w4.Write(header);
+                            w5.Write(header); w6.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -731,27 +731,27 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                                 w4.Seek(0, SeekOrigin.Begin);
-                                w4.Write(hd32af_44bd16);
+                                w4.Write(header);
                                 w5.Seek(0, SeekOrigin.Begin);
-                                w5.Write(hd32af_44bd16);
+                                w5.Write(header);
                                 w6.Seek(0, SeekOrigin.Begin);
-                                w6.Write(hd32af_44bd16);
+                                w6.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -774,9 +774,9 @@ class WavSplit
                             w6 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BC.wav"; // WAVE_SPEAKER_BACK_CENTER
                             w7 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
-                            w5.Write(hd32af_44bd16); w6.Write(hd32af_44bd16); w7.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header); w3.Write(header); w4.Write(header);
+                            w5.Write(header); w6.Write(header); w7.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -824,29 +824,29 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                                 w4.Seek(0, SeekOrigin.Begin);
-                                w4.Write(hd32af_44bd16);
+                                w4.Write(header);
                                 w5.Seek(0, SeekOrigin.Begin);
-                                w5.Write(hd32af_44bd16);
+                                w5.Write(header);
                                 w6.Seek(0, SeekOrigin.Begin);
-                                w6.Write(hd32af_44bd16);
+                                w6.Write(header);
                                 w7.Seek(0, SeekOrigin.Begin);
-                                w7.Write(hd32af_44bd16);
+                                w7.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -873,10 +873,10 @@ class WavSplit
                             fo = prefix.Substring(0, prefix.Length - 4) + "_SR.wav"; // WAVE_SPEAKER_SIDE_RIGHT
                             w8 = new BinaryWriter(new FileStream(fo, FileMode.Create));
 
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16); w3.Write(hd32af_44bd16); w4.Write(hd32af_44bd16);
-                            w5.Write(hd32af_44bd16); w6.Write(hd32af_44bd16); w7.Write(hd32af_44bd16);
-                            w8.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header); w3.Write(header); w4.Write(header);
+                            w5.Write(header); w6.Write(header); w7.Write(header);
+                            w8.Write(header);
 
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
@@ -929,31 +929,31 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                 hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                 header[channel] = (byte)(_data32 % 256);
                                  _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                 hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                 header[channel] = (byte)(_data32 % 256);
                                  _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                                 w4.Seek(0, SeekOrigin.Begin);
-                                w4.Write(hd32af_44bd16);
+                                w4.Write(header);
                                 w5.Seek(0, SeekOrigin.Begin);
-                                w5.Write(hd32af_44bd16);
+                                w5.Write(header);
                                 w6.Seek(0, SeekOrigin.Begin);
-                                w6.Write(hd32af_44bd16);
+                                w6.Write(header);
                                 w7.Seek(0, SeekOrigin.Begin);
-                                w7.Write(hd32af_44bd16);
+                                w7.Write(header);
                                 w8.Seek(0, SeekOrigin.Begin);
-                                w8.Write(hd32af_44bd16);
+                                w8.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -977,8 +977,8 @@ class WavSplit
                             w = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BLBR.wav";
                             w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -1016,19 +1016,19 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -1040,9 +1040,9 @@ class WavSplit
                             w2 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_BLBR.wav";
                             w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16);
-                            w3.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header);
+                            w3.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -1081,21 +1081,21 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                             }
                             w.Close();
                             w2.Close();
@@ -1110,10 +1110,10 @@ class WavSplit
                             w3 = new BinaryWriter(new FileStream(fo, FileMode.Create));
                             fo = prefix.Substring(0, prefix.Length - 4) + "_SLSR.wav";
                             w4 = new BinaryWriter(new FileStream(fo, FileMode.Create));
-                            w.Write(hd32af_44bd16);
-                            w2.Write(hd32af_44bd16);
-                            w3.Write(hd32af_44bd16);
-                            w4.Write(hd32af_44bd16);
+                            w.Write(header);
+                            w2.Write(header);
+                            w3.Write(header);
+                            w4.Write(header);
                             for (_data32 = 0; 0 < (bytes = r.Read(buf, 0, buf.Length)); )
                             {
                                 _ofs = 1;
@@ -1154,23 +1154,23 @@ class WavSplit
                                 size = _data32;
                                 for (channel = 40; channel < 44; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
                                 for (channel = 4; channel < 8; channel++)
                                 {
-                                    hd32af_44bd16[channel] = (byte)(_data32 % 256);
+                                    header[channel] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
-                                w.Write(hd32af_44bd16);
+                                w.Write(header);
                                 w2.Seek(0, SeekOrigin.Begin);
-                                w2.Write(hd32af_44bd16);
+                                w2.Write(header);
                                 w3.Seek(0, SeekOrigin.Begin);
-                                w3.Write(hd32af_44bd16);
+                                w3.Write(header);
                                 w4.Seek(0, SeekOrigin.Begin);
-                                w4.Write(hd32af_44bd16);
+                                w4.Write(header);
                             }
                             w.Close();
                             w2.Close();
