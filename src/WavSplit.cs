@@ -30,11 +30,11 @@ class WavSplit
         short bits = 16;
         short align = 0;
 
-        int channel = 0;
+        int _dst = 0;
         uint _data32 = 0;
         int _bytes = 0;
         int _ofs = 0;
-        int _chn = 0;
+        int _src = 0;
         int bytes = 0;
 
         // The size 20160 factors as 2^6*3^2*5*7, so it is a whole number of frames for every
@@ -394,14 +394,14 @@ class WavSplit
                         
                           _ofs = 0; 
                           // De-interleaves the buffer. Each frame holds one _bytes-wide sample per
-                          // output file in channel order. _chn walks the input, and _ofs is the
+                          // output file in channel order. _src walks the input, and _ofs is the
                           // write position shared by all output buffers.
-                          for (_chn = 0; _chn < bytes; )
+                          for (_src = 0; _src < bytes; )
                           {
-                              for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                  c1[channel++] = buf[_chn++]; 
-                              for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                  c2[channel++] = buf[_chn++]; 
+                              for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                  c1[_dst++] = buf[_src++]; 
+                              for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                  c2[_dst++] = buf[_src++]; 
                               _ofs += _bytes;
                           }
                           // This gives the per-file byte count, since all outputs receive equal
@@ -430,15 +430,15 @@ class WavSplit
                          if (_data32 != size)
                          {
                              size = _data32;
-                             for (channel = 40; channel < 44; channel++)
+                             for (_dst = 40; _dst < 44; _dst++)
                              {
-                              header[channel] = (byte)(_data32 % 256);
+                              header[_dst] = (byte)(_data32 % 256);
                               _data32 >>= 8;
                              }
                              _data32 = size + 36;
-                             for (channel = 4; channel < 8; channel++)
+                             for (_dst = 4; _dst < 8; _dst++)
                              {
-                              header[channel] = (byte)(_data32 % 256);
+                              header[_dst] = (byte)(_data32 % 256);
                               _data32 >>= 8;
                              }
                              w.Seek(0, SeekOrigin.Begin);
@@ -469,14 +469,14 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c1[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c2[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c3[channel++] = buf[_chn++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c1[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c2[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c3[_dst++] = buf[_src++];
                                     _ofs += _bytes;
                                 }
                                 bytes = bytes / chan;
@@ -495,15 +495,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -536,16 +536,16 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c1[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c2[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c3[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c4[channel++] = buf[_chn++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c1[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c2[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c3[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c4[_dst++] = buf[_src++];
                                     _ofs += _bytes;
                                 }
                                 bytes = bytes / chan;
@@ -565,15 +565,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -612,18 +612,18 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c1[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c2[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c3[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c4[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c5[channel++] = buf[_chn++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c1[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c2[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c3[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c4[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c5[_dst++] = buf[_src++];
                                     _ofs += _bytes;
                                 }
                                 bytes = bytes / chan;
@@ -643,15 +643,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -695,20 +695,20 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c1[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c2[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c3[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c4[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c5[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c6[channel++] = buf[_chn++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c1[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c2[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c3[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c4[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c5[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c6[_dst++] = buf[_src++];
                                     _ofs += _bytes;
                                 }
                                 bytes = bytes / chan;
@@ -729,15 +729,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -786,22 +786,22 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c1[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c2[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c3[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c4[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c5[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c6[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c7[channel++] = buf[_chn++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c1[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c2[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c3[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c4[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c5[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c6[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c7[_dst++] = buf[_src++];
                                     _ofs += _bytes;
                                 }
                                 bytes = bytes / chan;
@@ -822,15 +822,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -888,24 +888,24 @@ class WavSplit
                                 }
 
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c1[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c2[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c3[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c4[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c5[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c6[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c7[channel++] = buf[_chn++];
-                                    for (channel = _ofs; channel < _ofs + _bytes; )
-                                        c8[channel++] = buf[_chn++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c1[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c2[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c3[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c4[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c5[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c6[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c7[_dst++] = buf[_src++];
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; )
+                                        c8[_dst++] = buf[_src++];
                                     _ofs += _bytes;
                                 }
                                 bytes = bytes / chan;
@@ -927,15 +927,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                 header[channel] = (byte)(_data32 % 256);
+                                 header[_dst] = (byte)(_data32 % 256);
                                  _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                 header[channel] = (byte)(_data32 % 256);
+                                 header[_dst] = (byte)(_data32 % 256);
                                  _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -988,12 +988,12 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c1[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c2[channel++] = buf[_chn++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c1[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c2[_dst++] = buf[_src++]; 
                                     _ofs += _bytes;
                                 }
                                 // 4 channels give 2 stereo files, so each file receives half of
@@ -1014,15 +1014,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -1052,14 +1052,14 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c1[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c2[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c3[channel++] = buf[_chn++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c1[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c2[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c3[_dst++] = buf[_src++]; 
                                     _ofs += _bytes;
                                 }
                                 // 6 channels give 3 stereo files, so each file receives a third of
@@ -1079,15 +1079,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
@@ -1123,16 +1123,16 @@ class WavSplit
                                     bytes += _ofs;
                                 }
                                 _ofs = 0;
-                                for (_chn = 0; _chn < bytes; )
+                                for (_src = 0; _src < bytes; )
                                 {
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c1[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c2[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c3[channel++] = buf[_chn++]; 
-                                    for (channel = _ofs; channel < _ofs + _bytes; ) 
-                                        c4[channel++] = buf[_chn++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c1[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c2[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c3[_dst++] = buf[_src++]; 
+                                    for (_dst = _ofs; _dst < _ofs + _bytes; ) 
+                                        c4[_dst++] = buf[_src++]; 
                                     _ofs += _bytes;
                                 }
                                 // 8 channels give 4 stereo files, so each file receives a quarter
@@ -1152,15 +1152,15 @@ class WavSplit
                             if (_data32 != size)
                             {
                                 size = _data32;
-                                for (channel = 40; channel < 44; channel++)
+                                for (_dst = 40; _dst < 44; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 _data32 = size + 36;
-                                for (channel = 4; channel < 8; channel++)
+                                for (_dst = 4; _dst < 8; _dst++)
                                 {
-                                    header[channel] = (byte)(_data32 % 256);
+                                    header[_dst] = (byte)(_data32 % 256);
                                     _data32 >>= 8;
                                 }
                                 w.Seek(0, SeekOrigin.Begin);
