@@ -17,7 +17,7 @@ class WavSplit
         // little-endian, one byte at a time.
         byte[] header = new byte[] {(byte)'R',(byte)'I',(byte)'F',(byte)'F',36,0,0,0,(byte)'W',(byte)'A',(byte)'V',(byte)'E',(byte)'f',(byte)'m',(byte)'t',0x20,16,0,0,0,1,0,1,0,0x80,0xBB,0,0,0x00,0x77,1,0,2,0,16,0,(byte)'d',(byte)'a',(byte)'t',(byte)'a',0,0,0,0};
 
-        int _loc_ = 0;
+        int chunk = 0;
         int _i_ = 0;
         int _bl_ = 0;
         // Number of input channels that go into each output file: 1 gives mono files, 2 gives
@@ -176,16 +176,16 @@ class WavSplit
                  // A W64 chunk size counts its own 24-byte header (16-byte GUID plus 8-byte size),
                  // so 24 is subtracted to get the number of fmt payload bytes. The high half of
                  // the size is discarded on the next line.
-                 _loc_ = r.ReadInt32()-24;
+                 chunk = r.ReadInt32()-24;
                  r.ReadInt32();
                  // The basic fmt fields take 16 bytes. Anything shorter cannot hold the fields
                  // read next.
-                 if (_loc_ < 16)
+                 if (chunk < 16)
                  {
                      throw new Exception("Invalid file format");
                  }
                  // W64 chunks start on 8-byte boundaries, so the padding is skipped with the fmt.
-                 _loc_ = (_loc_ + 7) & ~7;
+                 chunk = (chunk + 7) & ~7;
                  af = r.ReadInt16();
                  chan = r.ReadUInt16();
                  freq = r.ReadInt32();
@@ -197,7 +197,7 @@ class WavSplit
                  {
                      r.ReadInt32(); r.ReadInt32();
                      af = r.ReadInt16();
-                     _loc_ = _loc_ - 10;
+                     chunk = chunk - 10;
                  }
                  if (af != 0x0001 && af != 0x0003)
                  {
@@ -209,30 +209,30 @@ class WavSplit
                  }
                  // Skips fmt bytes beyond the first 16 one at a time, because the stream may not
                  // be seekable.
-                 _loc_ = _loc_ - 16;
-                 while (_loc_ > 0)
+                 chunk = chunk - 16;
+                 while (chunk > 0)
                  {
                   r.ReadByte();
-                  _loc_--;
+                  chunk--;
                  }
                  // Reads the next chunk's first GUID word and its size minus 24. Chunks other than
                  // data are skipped, with their padding to 8 bytes, only while that size is under
                  // 1000. A larger unknown chunk ends the loop and fails the data check below.
-                 _loc_ = r.ReadInt32();
+                 chunk = r.ReadInt32();
                  r.ReadInt32(); r.ReadInt32(); r.ReadInt32();
                  // Only the low 32 bits of the data size are kept. When the high half is nonzero,
                  // ignoreLength is already set, so the whole stream is copied.
                  size = r.ReadUInt32()-24;
                  r.ReadInt32();
-                 while (_loc_ != 0x61746164 && size < 1000)
+                 while (chunk != 0x61746164 && size < 1000)
                  {
-                  _loc_ = (int)((size + 7) & ~7u);
-                  while (_loc_ > 0)
+                  chunk = (int)((size + 7) & ~7u);
+                  while (chunk > 0)
                   {
                    r.ReadByte();
-                   _loc_--;
+                   chunk--;
                   }
-                  _loc_ = r.ReadInt32();
+                  chunk = r.ReadInt32();
                   r.ReadInt32(); r.ReadInt32(); r.ReadInt32();
                   size = r.ReadUInt32()-24;
                   r.ReadInt32();
@@ -255,8 +255,8 @@ class WavSplit
                  {
                      throw new Exception("Invalid file format");
                  }
-                 _loc_ = r.ReadInt32();
-                 if (_loc_ < 16)
+                 chunk = r.ReadInt32();
+                 if (chunk < 16)
                  {
                      throw new Exception("Invalid file format");
                  }
@@ -276,7 +276,7 @@ class WavSplit
                      af = r.ReadInt16();
                      // The extension consumed 10 bytes past the basic 16, so these are removed
                      // from the count of fmt bytes still to skip.
-                     _loc_ = _loc_ - 10;
+                     chunk = chunk - 10;
                  }
                     if (af != 0x0001 && af != 0x0003)
                     {
@@ -286,33 +286,33 @@ class WavSplit
                     {
                         throw new Exception("Allowed only NumChannels 2 to 8");
                     }
-                    _loc_ = _loc_ - 16;
-                    while (_loc_ > 0)
+                    chunk = chunk - 16;
+                    while (chunk > 0)
                     {
                      r.ReadByte();
-                     _loc_--;
+                     chunk--;
                     }
-                    _loc_ = r.ReadInt32();
+                    chunk = r.ReadInt32();
                     // In a RIFF file a chunk size excludes its 8-byte header, so, unlike the W64
                     // branch, nothing is subtracted. An odd-sized chunk is followed by a pad byte.
                     // The 1000-byte limit on skipped chunks applies here too.
                     size = r.ReadUInt32();
-                    while (size < 1000 && _loc_ != 0x61746164) // "data"
+                    while (size < 1000 && chunk != 0x61746164) // "data"
                     {
-                     _loc_ = (int)(size + (size & 1));
-                     while (_loc_ > 0)
+                     chunk = (int)(size + (size & 1));
+                     while (chunk > 0)
                      {
                       r.ReadByte();
-                      _loc_--;
+                      chunk--;
                      }
-                     _loc_ = r.ReadInt32();
+                     chunk = r.ReadInt32();
                      size = r.ReadUInt32();
                     }
                    }
-                   // Both branches end here with _loc_ holding the tag of the last chunk header
+                   // Both branches end here with chunk holding the tag of the last chunk header
                    // read. It is anything other than data only when a chunk of 1000 bytes or more
                    // was met first.
-                   if (_loc_ != 0x61746164)
+                   if (chunk != 0x61746164)
                    {
                     throw new Exception("Don't found subchunk 'data'");
                    }
