@@ -18,8 +18,8 @@ class WavSplit
         byte[] header = new byte[] {(byte)'R',(byte)'I',(byte)'F',(byte)'F',36,0,0,0,(byte)'W',(byte)'A',(byte)'V',(byte)'E',(byte)'f',(byte)'m',(byte)'t',0x20,16,0,0,0,1,0,1,0,0x80,0xBB,0,0,0x00,0x77,1,0,2,0,16,0,(byte)'d',(byte)'a',(byte)'t',(byte)'a',0,0,0,0};
 
         int chunk = 0;
-        int _i_ = 0;
-        int _bl_ = 0;
+        int i = 0;
+        int byteRate = 0;
         // Number of input channels that go into each output file: 1 gives mono files, 2 gives
         // stereo pairs. It is forced back to 1 later unless the input has 4, 6 or 8 channels.
         ushort mask = 1;
@@ -146,10 +146,10 @@ class WavSplit
             r = new BinaryReader(fi == "-" ? Console.OpenStandardInput() : new FileStream(fi, FileMode.Open));
             try
             {
-                _i_ = r.ReadInt32();
+                i = r.ReadInt32();
                 // W64 header. Each chunk header is a 16-byte GUID followed by a 64-bit size, read
                 // here as two 32-bit halves, low half first.
-                if (_i_ == 0x66666972)
+                if (i == 0x66666972)
                 {
                  // Skips the rest of the RIFF GUID and the low half of the file size. A nonzero
                  // high half means the file is over 4 GB. The 32-bit data length cannot describe
@@ -189,7 +189,7 @@ class WavSplit
                  af = r.ReadInt16();
                  chan = r.ReadUInt16();
                  freq = r.ReadInt32();
-                 _bl_ = r.ReadInt32();
+                 byteRate = r.ReadInt32();
                  align = r.ReadInt16();
                  bits = r.ReadInt16();
                  // WAVE_FORMAT_EXTENSIBLE, read as in the RIFF branch below.
@@ -240,7 +240,7 @@ class WavSplit
                 }
                 else
                 {
-                 if (_i_ != 0x46464952) // "RIFF"
+                 if (i != 0x46464952) // "RIFF"
                  {
                   throw new Exception("Invalid file format");
                  }
@@ -263,7 +263,7 @@ class WavSplit
                  af = r.ReadInt16();
                  chan = r.ReadUInt16();
                  freq = r.ReadInt32();
-                 _bl_ = r.ReadInt32();
+                 byteRate = r.ReadInt32();
                  align = r.ReadInt16();
                  bits = r.ReadInt16();
                  // A format tag of -2 (WAVE_FORMAT_EXTENSIBLE) stores the real format in the first
@@ -325,7 +325,7 @@ class WavSplit
                    // Bytes per output frame, which also serves as block align. For example, stereo
                    // 24-bit gives 2*24/8 = 6, and mono 16-bit gives 2.
                    _bytes = mask * bits / 8;
-                   _bl_ = freq * _bytes; // bl32;
+                   byteRate = freq * _bytes;
                    // Data bytes per output file. For example, 6 channels with a data size of
                    // 1,152,000 gives 192,000 per mono file, or 384,000 per stereo file. The
                    // multiplication happens before the division, so it is done in ulong to keep
@@ -334,9 +334,9 @@ class WavSplit
                    // The RIFF size is the data size plus the 36 header bytes that follow the size
                    // field (44 - 8).
                    _data32 = size + 36;
-                   for (_i_ = 4; _i_ < 8; _i_++)
+                   for (i = 4; i < 8; i++)
                    {
-                    header[_i_] = (byte)(_data32 % 256);
+                    header[i] = (byte)(_data32 % 256);
                     _data32 >>= 8;
                    }
                    // The input's format tag (1 for integer, 3 for float) is copied unchanged, so
@@ -344,22 +344,22 @@ class WavSplit
                    header[20] = (byte)af;
                    header[22] = (byte)mask;
                    // This loop shifts freq down to zero. freq is not read again after this point.
-                   for (_i_ = 24; _i_ < 28; _i_++)
+                   for (i = 24; i < 28; i++)
                    {
-                    header[_i_] = (byte)(freq % 256);
+                    header[i] = (byte)(freq % 256);
                     freq >>= 8;
                    }
-                   for (_i_ = 28; _i_ < 32; _i_++)
+                   for (i = 28; i < 32; i++)
                    {
-                    header[_i_] = (byte)(_bl_ % 256);
-                    _bl_ >>= 8;
+                    header[i] = (byte)(byteRate % 256);
+                    byteRate >>= 8;
                    }
                    header[32] = (byte)_bytes;
                    header[34] = (byte)bits;
                    _data32 = size;
-                   for (_i_ = 40; _i_ < 44; _i_++)
+                   for (i = 40; i < 44; i++)
                    {
-                    header[_i_] = (byte)(_data32 % 256);
+                    header[i] = (byte)(_data32 % 256);
                     _data32 >>= 8;
                    }
                    switch (mask)
