@@ -22,7 +22,7 @@ class WavSplit
         int byteRate = 0;
         // Number of input channels that go into each output file: 1 gives mono files, 2 gives
         // stereo pairs. It is forced back to 1 later unless the input has 4, 6 or 8 channels.
-        ushort mask = 1;
+        ushort outChannels = 1;
         uint size = 0;
         short af = 1;
         ushort chan = 2;
@@ -128,7 +128,7 @@ class WavSplit
                  else
                  if (args[_i] == "-st") // out 2-channel wav's;
                  {
-                     mask = 2;
+                     outChannels = 2;
                      continue;
                  }
                  prefix = args[_i];
@@ -320,17 +320,17 @@ class WavSplit
                    // silently turned into mono output.
                    if (chan != 4 && chan != 6 && chan != 8)
                    {
-                       mask = 1;
+                       outChannels = 1;
                    }
                    // Bytes per output frame, which also serves as block align. For example, stereo
                    // 24-bit gives 2*24/8 = 6, and mono 16-bit gives 2.
-                   _bytes = mask * bits / 8;
+                   _bytes = outChannels * bits / 8;
                    byteRate = freq * _bytes;
                    // Data bytes per output file. For example, 6 channels with a data size of
                    // 1,152,000 gives 192,000 per mono file, or 384,000 per stereo file. The
                    // multiplication happens before the division, so it is done in ulong to keep
                    // data sizes over 2 GB from wrapping.
-                   size = (uint)((ulong)mask * size / chan);
+                   size = (uint)((ulong)outChannels * size / chan);
                    // The RIFF size is the data size plus the 36 header bytes that follow the size
                    // field (44 - 8).
                    _data32 = size + 36;
@@ -342,7 +342,7 @@ class WavSplit
                    // The input's format tag (1 for integer, 3 for float) is copied unchanged, so
                    // float input produces float output files.
                    header[20] = (byte)af;
-                   header[22] = (byte)mask;
+                   header[22] = (byte)outChannels;
                    // This loop shifts freq down to zero. freq is not read again after this point.
                    for (i = 24; i < 28; i++)
                    {
@@ -362,7 +362,7 @@ class WavSplit
                     header[i] = (byte)(_data32 % 256);
                     _data32 >>= 8;
                    }
-                   switch (mask)
+                   switch (outChannels)
                    {
                     case 1:
                        switch (chan)
