@@ -28,7 +28,6 @@ class WavSplit
         ushort chan = 2;
         int freq = 48000;
         short bits = 16;
-        short align = 0;
 
         int _dst = 0;
         uint _data32 = 0;
@@ -190,7 +189,7 @@ class WavSplit
                  chan = r.ReadUInt16();
                  freq = r.ReadInt32();
                  byteRate = r.ReadInt32();
-                 align = r.ReadInt16();
+                 r.ReadInt16(); // block align
                  bits = r.ReadInt16();
                  // WAVE_FORMAT_EXTENSIBLE, read as in the RIFF branch below.
                  if (af == (short)-2)
@@ -264,7 +263,7 @@ class WavSplit
                  chan = r.ReadUInt16();
                  freq = r.ReadInt32();
                  byteRate = r.ReadInt32();
-                 align = r.ReadInt16();
+                 r.ReadInt16(); // block align
                  bits = r.ReadInt16();
                  // A format tag of -2 (WAVE_FORMAT_EXTENSIBLE) stores the real format in the first
                  // two bytes of the SubFormat GUID. Before those bytes come cbSize,
