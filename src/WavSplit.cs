@@ -192,7 +192,7 @@ class WavSplit
                  r.ReadInt16(); // block align
                  bits = r.ReadInt16();
                  // WAVE_FORMAT_EXTENSIBLE, read as in the RIFF branch below.
-                 if (af == (short)-2)
+                 if (af == -2)
                  {
                      r.ReadInt32(); r.ReadInt32();
                      af = r.ReadInt16();
@@ -269,7 +269,7 @@ class WavSplit
                  // two bytes of the SubFormat GUID. Before those bytes come cbSize,
                  // wValidBitsPerSample and dwChannelMask (8 bytes in all). The channel mask is
                  // discarded, so output naming follows channel order only.
-                 if (af == (short)-2)
+                 if (af == -2)
                  {
                      r.ReadInt32(); r.ReadInt32();
                      af = r.ReadInt16();
